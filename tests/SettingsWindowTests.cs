@@ -36,6 +36,7 @@ namespace ReadOrbit3.Tests
                 Application.Run(Main);
             });
             ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
             ui.Start();
             loaded.WaitOne();
         }
@@ -109,6 +110,7 @@ namespace ReadOrbit3.Tests
             PV.Resolution = 2;
             PV.NetSpeed = "High";
             PV.ReadType = "Normal";
+            PV.cntReadModule = IfOrbit3.orbModules.Count;
             File.WriteAllText(window.IniFile, ProgramRun.Ini(window.Files.Port, "Normal"));
             File.WriteAllText(window.Files.NetworkFile, ProgramRun.Network);
             for (int i = 0; i < IfOrbit3.orbModules.Count; i++)
@@ -119,9 +121,28 @@ namespace ReadOrbit3.Tests
             IfOrbit3.loadModuleTable();
         }
 
+        /// <summary>Opens the settings window, runs job in it and closes it with 닫기.</summary>
+        private void WithSettings(Action<SetModule768> job)
+        {
+            SetModule768 settings = window.OpenSettings();
+            try
+            {
+                job(settings);
+            }
+            finally
+            {
+                window.Click(settings, "btnClose");
+            }
+        }
+
         private string Cell(SetModule768 settings, int column, int row)
         {
             return window.Ui(() => Convert.ToString(MainWindow.Find<DataGridView>(settings, "dtgModule")[column, row].Value));
+        }
+
+        private void WaitCell(SetModule768 settings, int column, int row, string value)
+        {
+            ProgramRun.Until(() => Cell(settings, column, row) == value ? "" : null);
         }
 
         private void Choose(SetModule768 settings, string netSpeed, string readType)
@@ -148,50 +169,41 @@ namespace ReadOrbit3.Tests
         [Theory]
         [InlineData(2, typeof(SetModule768), 783)]
         [InlineData(1, typeof(SetModule960), 979)]
-        public void DoubleClick_OpensTheSettingsWindowOfTheResolution(int resolution, Type type, int width)
+        public void DoubleClick_OpensTheSettingsWindowOfTheResolution(int resolution, Type type, int gridWidth)
         {
             PV.Resolution = resolution;
-            SetModule768 settings = window.OpenSettings();
-            try
+            WithSettings(settings =>
             {
+                DataGridView grid = MainWindow.Find<DataGridView>(settings, "dtgModule");
                 Assert.IsType(type, settings);
-                Assert.Equal(width, window.Ui(() => MainWindow.Find<DataGridView>(settings, "dtgModule").Width));
-                Assert.Same(PV.tbModule, window.Ui(() => MainWindow.Find<DataGridView>(settings, "dtgModule").DataSource));
-                Assert.Equal(new object[] { "CH01", "CH02", "CH03" }, window.Ui(() =>
-                    ((DataGridViewComboBoxColumn)MainWindow.Find<DataGridView>(settings, "dtgModule").Columns["ColChannel"]).Items.Cast<object>().ToArray()));
+                Assert.Equal(gridWidth, window.Ui(() => grid.Width));
+                Assert.Same(PV.tbModule, window.Ui(() => grid.DataSource));
+                Assert.Equal(new object[] { "CH01", "CH02", "CH03" },
+                    window.Ui(() => ((DataGridViewComboBoxColumn)grid.Columns["ColChannel"]).Items.Cast<object>().ToArray()));
                 Assert.Equal("High", window.Ui(() => MainWindow.Find<ComboBox>(settings, "cboNetSpeed").Text));
                 Assert.Equal("Normal", window.Ui(() => MainWindow.Find<ComboBox>(settings, "cboReadType").Text));
-                ProgramRun.Until(() => window.Ui(() => settings.Controls.OfType<StatusStrip>().First().Items[0].Text.StartsWith(DateTime.Now.ToString("yyyy-MM-dd")) ? "" : null));
-            }
-            finally
-            {
-                window.Click(settings, "btnClose");
-            }
+                ProgramRun.Until(() => window.Ui(() => settings.Controls.OfType<StatusStrip>().First().Items[0].Text)
+                    .StartsWith(DateTime.Now.ToString("yyyy-MM-dd")) ? "" : null);
+            });
         }
 
         [Fact]
         public void R_WhileTheSettingsWindowIsOpen_GivesTheReadingsItCollected()
         {
-            SetModule768 settings = window.OpenSettings();
-            try
+            WithSettings(settings =>
             {
-                ProgramRun.Until(() => Cell(settings, 6, 1) == "-0.034" ? "" : null);
+                WaitCell(settings, 6, 1, "-0.034");
                 window.Ui(() => ((System.Windows.Forms.Timer)typeof(SetModule768).GetField("tmrModule", BindingFlags.NonPublic | BindingFlags.Instance)
                     .GetValue(settings)).Enabled = false);
                 File.WriteAllText(window.Files.NetworkFile, ProgramRun.Network.Replace("-0.034", "0.5"));
                 Assert.Equal("0.125,-0.034,1.5," + ProgramRun.End, window.AskR());
-            }
-            finally
-            {
-                window.Click(settings, "btnClose");
-            }
+            });
         }
 
         [Fact]
         public void SaveConfig_WritesTheIniAndPv_AndSendsTheSpeed()
         {
-            SetModule768 settings = window.OpenSettings();
-            try
+            WithSettings(settings =>
             {
                 Choose(settings, "Low", "ReadBurst");
                 Assert.Equal("설정:저장되었습니다.", window.Click(settings, "btnSaveConfig"));
@@ -199,11 +211,7 @@ namespace ReadOrbit3.Tests
                 Assert.Equal("Low", PV.NetSpeed);
                 Assert.Equal("ReadBurst", PV.ReadType);
                 Assert.Equal(eNetSpeed.LEVEL_1, IfOrbit3.orbNet.NetSpeed);
-            }
-            finally
-            {
-                window.Click(settings, "btnClose");
-            }
+            });
         }
 
         [Fact]
@@ -222,9 +230,7 @@ namespace ReadOrbit3.Tests
         [Fact]
         public void SaveConfig_RefusesReadBurstAbove32Modules()
         {
-            SetModule768 settings = window.OpenSettings();
-            int modules = PV.cntReadModule;
-            try
+            WithSettings(settings =>
             {
                 Choose(settings, "High", "ReadBurst");
                 PV.cntReadModule = 33;
@@ -235,75 +241,54 @@ namespace ReadOrbit3.Tests
                 PV.cntReadModule = 32;
                 Assert.Equal("설정:저장되었습니다.", window.Click(settings, "btnSaveConfig"));
                 Assert.Equal("ReadBurst", PV.ReadType);
-            }
-            finally
-            {
-                PV.cntReadModule = modules;
-                window.Click(settings, "btnClose");
-            }
+            });
         }
 
         [Fact]
         public void SaveModule_RemapsTheChannels_AndRFollowsTheNewOrder()
         {
-            SetModule768 settings = window.OpenSettings();
-            try
+            WithSettings(settings =>
             {
-                window.Ui(() => MainWindow.Find<DataGridView>(settings, "dtgModule")[5, 0].Value = "CH03");
-                window.Ui(() => MainWindow.Find<DataGridView>(settings, "dtgModule")[5, 1].Value = "CH01");
-                window.Ui(() => MainWindow.Find<DataGridView>(settings, "dtgModule")[5, 2].Value = "CH02");
+                string[] channels = { "CH03", "CH01", "CH02" };
+                window.Ui(() =>
+                {
+                    for (int i = 0; i < 3; i++) MainWindow.Find<DataGridView>(settings, "dtgModule")[5, i].Value = channels[i];
+                    return 0;
+                });
                 Assert.Equal("모듈정보:저장되었습니다.", window.Click(settings, "btnSaveModule"));
                 Assert.Equal(new[] { "1002", "1003", "1001" }, Column("ModuleID"));
                 Assert.Equal(new[] { 0, 1, 2 }, Enumerable.Range(0, 3).Select(i => IfOrbit3.orbModules[i].RemapIndex));
                 Assert.Equal(new[] { "CH01", "CH02", "CH03" }, Column("Channel"));
                 Assert.Equal("1002", Cell(settings, 0, 0));
-            }
-            finally
-            {
-                window.Click(settings, "btnClose");
-            }
+            });
             Assert.Equal("-0.034,1.5,0.125," + ProgramRun.End, window.AskR());
         }
 
         [Fact]
         public void SaveModule_WithNoModules_SaysSo()
         {
-            SetModule768 settings = window.OpenSettings();
-            int modules = PV.cntReadModule;
-            try
+            WithSettings(settings =>
             {
                 PV.cntReadModule = 0;
                 Assert.Equal("모듈정보:저장할 모듈이 없습니다.", window.Click(settings, "btnSaveModule"));
-            }
-            finally
-            {
-                PV.cntReadModule = modules;
-                window.Click(settings, "btnClose");
-            }
+            });
         }
 
         [Fact]
         public void LiveReadings_ShowEachReadingOfTheNetwork()
         {
-            SetModule768 settings = window.OpenSettings();
-            try
+            WithSettings(settings =>
             {
-                ProgramRun.Until(() => Cell(settings, 6, 1) == "-0.034" ? "" : null);
+                WaitCell(settings, 6, 1, "-0.034");
                 File.WriteAllText(window.Files.NetworkFile, ProgramRun.Network.Replace("-0.034", "0.5"));
-                ProgramRun.Until(() => Cell(settings, 6, 1) == "0.5" ? "" : null);
-            }
-            finally
-            {
-                window.Click(settings, "btnClose");
-            }
+                WaitCell(settings, 6, 1, "0.5");
+            });
         }
 
         [Fact]
         public void Close_EndsTheSettingMode_AndRReadsTheNetworkAgain()
         {
-            SetModule768 settings = window.OpenSettings();
-            Assert.True(PV.bSetting);
-            window.Click(settings, "btnClose");
+            WithSettings(settings => Assert.True(PV.bSetting));
             Assert.False(PV.bSetting);
             Assert.Empty(window.Ui(() => Application.OpenForms.OfType<SetModule768>().ToArray()));
             File.WriteAllText(window.Files.NetworkFile, ProgramRun.Network.Replace("-0.034", "0.5"));

@@ -113,53 +113,44 @@ static char *read_all(const char *path)
 
 int WritePrivateProfileString(const char *section, const char *key, const char *value, const char *path)
 {
-    char *text = read_all(path), *line, *next, *name, copy[1024];
-    int in_section = 0, found_section = 0, done = 0, blanks = 0;
+    char *text = read_all(path), *line, *next, *name, *trimmed, copy[1024];
+    char *start = NULL, *end = NULL; /* the text that the key line replaces, or where it goes */
+    int in_section = 0, found_section;
     FILE *f;
 
-    if (text == NULL || (f = ini_open(path, "wb")) == NULL) {
-        free(text);
+    if (text == NULL)
         return 0;
-    }
     for (line = text; *line != '\0'; line = next) {
         next = strchr(line, '\n');
         next = next != NULL ? next + 1 : line + strlen(line);
         snprintf(copy, sizeof(copy), "%.*s", (int)(next - line), line);
         if ((name = section_of(copy)) != NULL) {
-            /* The key goes at the end of its section, before the blank lines that close it. */
-            if (in_section && !done) {
-                fprintf(f, "%s=%s\n", key, value);
-                done = 1;
-            }
-            in_section = strcasecmp(name, section) == 0;
-            found_section |= in_section;
-        } else if (in_section && !done) {
-            if (*trim(copy) == '\0') {
-                blanks++;
-                continue;
-            }
-            snprintf(copy, sizeof(copy), "%.*s", (int)(next - line), line);
-            if (value_of(copy, key) != NULL) {
-                for (; blanks > 0; blanks--)
-                    fputs("\n", f);
-                fprintf(f, "%s=%s%s", key, value, next[-1] == '\n' ? "\n" : "");
-                done = 1;
-                continue;
-            }
+            if (in_section)
+                break;
+            if ((in_section = strcasecmp(name, section) == 0))
+                start = end = next;
+        } else if (in_section && *(trimmed = trim(copy)) != '\0') {
+            /* The key goes after the last line of its section, before the blank lines. */
+            start = value_of(trimmed, key) != NULL ? line : next;
+            end = next;
+            if (start == line)
+                break;
         }
-        for (; blanks > 0; blanks--)
-            fputs("\n", f);
-        fwrite(line, 1, next - line, f);
     }
-    if (!done) {
-        if (text[0] != '\0' && line[-1] != '\n')
-            fputs("\n", f);
-        if (!found_section)
-            fprintf(f, "[%s]\n", section);
-        fprintf(f, "%s=%s\n", key, value);
+    if ((f = ini_open(path, "wb")) == NULL) {
+        free(text);
+        return 0;
     }
-    for (; blanks > 0; blanks--)
+    found_section = start != NULL;
+    if (!found_section)
+        start = end = text + strlen(text);
+    fwrite(text, 1, start - text, f);
+    if (start > text && start[-1] != '\n')
         fputs("\n", f);
+    if (!found_section)
+        fprintf(f, "[%s]\n", section);
+    fprintf(f, "%s=%s\n", key, value);
+    fputs(end, f);
     free(text);
     return fclose(f) == 0;
 }
