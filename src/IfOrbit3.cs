@@ -29,6 +29,7 @@ namespace ReadOrbit3
         //==========================================================================================
         //dgtSetMessage
         private delegate void dgtSetMessage(string Message, string status);
+        private delegate void dgtSetWindowState(string state);
 
         //==========================================================================================
         //Data Value
@@ -68,6 +69,13 @@ namespace ReadOrbit3
                 task = new Task(procListner);
                 task.Start();
             }
+            else
+            {
+                PV.bListener = false;
+                Listener.Stop();
+                PV.cntError++;
+                PV.bCheckError = false;
+            }
         }
 
         //==========================================================================================
@@ -82,9 +90,10 @@ namespace ReadOrbit3
 
             while (PV.bListener)
             {
+                TcpClient client = null;
                 try
                 {
-                    TcpClient client = Listener.AcceptTcpClient();
+                    client = Listener.AcceptTcpClient();
                     NetworkStream stream = client.GetStream();
                     data = null;
 
@@ -115,6 +124,7 @@ namespace ReadOrbit3
                                         setMessageDelegate("데이터 읽기 오류", "Err");
                                         PV.cntError++;
                                         PV.bCheckError = false;
+                                        client.Close();
 
                                         return;
                                     }
@@ -132,6 +142,7 @@ namespace ReadOrbit3
                                 setMessageDelegate("Orbit 연결 끊어짐", "Err");
                                 PV.cntError++;
                                 PV.bCheckError = false;
+                                client.Close();
 
                                 return;
                             }
@@ -144,6 +155,7 @@ namespace ReadOrbit3
                             disConnOrbit();
                             PV.bListener = false;
                             Listener.Stop();
+                            client.Close();
 
                             main.MainClose();
 
@@ -157,12 +169,22 @@ namespace ReadOrbit3
                 catch (SocketException e)
                 {
                     PV.bListener = false;
+                    Listener.Stop();
+                    if (client != null) client.Close();
+                    PV.cntError++;
+                    PV.bCheckError = false;
                     procError("소켓 오류", e.Message);
+                    return;
                 }
                 catch (Exception e)
                 {
                     PV.bListener = false;
+                    Listener.Stop();
+                    if (client != null) client.Close();
+                    PV.cntError++;
+                    PV.bCheckError = false;
                     procError("데이터 읽기 프로세스 오류", e.Message);
+                    return;
                 }
             }
         }
@@ -339,7 +361,7 @@ namespace ReadOrbit3
             }
 
             setMessageDelegate(message, "Err");
-            main.setWindowState("N");
+            main.Invoke(new dgtSetWindowState(main.setWindowState), "N");
 
             if (sysMessage.Length > 0)
             {

@@ -6,6 +6,7 @@ using System.Text;
 using System.Windows.Forms;
 using System.Threading;
 using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
 
 namespace ReadOrbit3
 {
@@ -265,6 +266,7 @@ namespace ReadOrbit3
 
         //==========================================================================================
         //Log write
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void writeLog(string Message)
         {
             if (!Directory.Exists(pathOrbitLog))

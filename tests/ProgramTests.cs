@@ -77,6 +77,25 @@ namespace ReadOrbit3.Tests
         }
 
         [Fact]
+        public void ClientReset_StopsTheListener_AndTheRetryServesAgain()
+        {
+            using (ProgramRun run = new ProgramRun().Start())
+            {
+                using (TcpClient client = run.Connect())
+                {
+                    ProgramRun.Ask(client, "R");
+                    client.Client.LingerState = new LingerOption(true, 0);
+                    client.Client.Close();
+                }
+                run.WaitLog("리스너 프로세스 1 회 재시도");
+                using (TcpClient client = run.Connect())
+                {
+                    Assert.Equal("0.125,-0.034,1.5," + ProgramRun.End, ProgramRun.Ask(client, "R"));
+                }
+            }
+        }
+
+        [Fact]
         public void ReadFailure_IsRetriedAtMostThreeTimes()
         {
             using (ProgramRun run = new ProgramRun("Normal", "1001,LVDT,GT2,mm,broken\n").Start())
