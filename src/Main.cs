@@ -253,7 +253,7 @@ namespace ReadOrbit3
         public static string Getinivalue(string section, string key)
         {
             StringBuilder temp = new StringBuilder(350);
-            int i = GetPrivateProfileString(section, key, "", temp, 350, IniFile);
+            GetPrivateProfileString(section, key, "", temp, 350, IniFile);
             return temp.ToString();
         }
 
