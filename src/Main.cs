@@ -141,9 +141,9 @@ namespace ReadOrbit3
                     WindowState = FormWindowState.Normal;
                 }
 
-                bool TopMost = this.TopMost;
+                bool bTopMost = this.TopMost;
                 this.TopMost = true;
-                this.TopMost = TopMost;
+                this.TopMost = bTopMost;
             }
             base.WndProc(ref m);
         }
