@@ -62,6 +62,7 @@ namespace ReadOrbit3.Tests
             {
                 using (TcpClient client = run.Connect())
                 {
+                    ProgramRun.Ask(client, "R");
                     File.WriteAllText(run.NetworkFile, ProgramRun.Network.Replace("1002,LVDT,GT2,mm,-0.034\n", ""));
                     client.GetStream().WriteByte((byte)'R');
                     Assert.Contains("데이터 읽기 오류", run.WaitLog("리스너 프로세스 1 회 재시도"));
